@@ -23,6 +23,7 @@ using Windows.Storage.Pickers;
 using Windows.System;
 using WinRT.Interop;
 using Brush = Microsoft.UI.Xaml.Media.Brush;
+using DispatcherQueue = Microsoft.UI.Dispatching.DispatcherQueue;
 
 namespace TheWatchover;
 
@@ -500,7 +501,7 @@ public sealed partial class MainWindow : Window
                 Tag = child.Path
             };
 
-            _ = FileTreeList.Items.Add(textBlock);
+            FileTreeList.Items.Add(textBlock);
 
             // Collapsed folders are not walked, so their changed children stay hidden until
             // expanded, even in modified-only mode.
@@ -669,7 +670,7 @@ public sealed partial class MainWindow : Window
         };
 
         // Insert at top
-        _ = ChangeLogList.Items.Insert(0, textBlock);
+        ChangeLogList.Items.Insert(0, textBlock);
     }
 
     private void ChangeLogList_ItemClick(object sender, ItemClickEventArgs e)
