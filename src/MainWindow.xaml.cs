@@ -697,8 +697,8 @@ public sealed partial class MainWindow : Window
 
     private void UpdateBufferSize()
     {
-        (long compressed, long effective) = DiffEngine.Instance.BaselineSizeInfo();
-        // Compressed is the stored size; effective is the size the engine reports as effective.
+        (long effective, long compressed) = DiffEngine.Instance.BaselineSizeInfo();
+        // Compressed is the stored size; effective is the uncompressed size of the baselines.
         BufferSizeLabel.Text = $"Buffers: {FormatSize(compressed)} (effective {FormatSize(effective)})";
     }
 

@@ -47,8 +47,8 @@ public sealed class DiffEngine
 
         try
         {
-            var bytes = File.ReadAllBytes(normalized);
-            var content = Encoding.UTF8.GetString(bytes);
+            // Read as every reader of the current text reads it, so a byte-order mark is dropped.
+            var content = File.ReadAllText(normalized);
             _cache[normalized] = Compress(content);
         }
         catch { }

@@ -141,9 +141,9 @@ public sealed class FileWatcher : IDisposable
         if (IsTemporaryFile(path)) return;
         if (!_config.MatchesFile(path)) return;
 
-        // A create for a path that still has a baseline or pending removal keeps it, so the diff
-        // is against the older text.
-        if (state == ChangeState.Created && !DiffEngine.Instance.HasBaseline(path))
+        // A create for a path that still has a baseline keeps it and one with a pending removal
+        // takes it back, so the diff is against the older text.
+        if (state == ChangeState.Created)
             DiffEngine.Instance.LoadBaseline(path);
         else if (state == ChangeState.Deleted)
             DiffEngine.Instance.RemoveBaseline(path);

@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Text;
 using TheWatchover.Models;
 using TheWatchover.Services;
 using Xunit;
@@ -92,6 +93,30 @@ public sealed class JobTests : IDisposable
         File.Delete(doomed);
         Assert.True(await Raised(doomed, ChangeState.Deleted));
         Assert.DoesNotContain(_events, e => e.Path == swap);
+    }
+
+    [Fact]
+    public async Task LiveChanges_RecreatedFileKeepsItsBaselinePastPendingTimeout()
+    {
+        string path = Write("b.txt", "alpha\nbeta\n");
+        await StartAsync();
+
+        File.Delete(path);
+        Write("b.txt", "alpha\nBETA\n");
+        Assert.True(await Raised(path, ChangeState.Created));
+        await Task.Delay(2500); // past DiffEngine's 2 s pending-removal window
+
+        Assert.Equal("Line 2 (+1/-1)", DiffEngine.Instance.GetChangeSummary(path).ToString());
+    }
+
+    [Fact]
+    public async Task StartWatching_UntouchedFileWithByteOrderMarkHasNoChanges()
+    {
+        string path = Path.Combine(_dir, "bom.cs");
+        File.WriteAllText(path, "class A { }\n", new UTF8Encoding(true));
+        await StartAsync();
+
+        Assert.Equal("No changes", DiffEngine.Instance.GetChangeSummary(path).ToString());
     }
 
     [Fact]
