@@ -45,7 +45,7 @@ public sealed class JobTests : IDisposable
         return scanned;
     }
 
-    /// <summary>Polls for up to five seconds until the condition holds.</summary>
+    /// <summary>Polls until the condition holds, for at most timeoutMs (five seconds by default).</summary>
     private static async Task<bool> Poll(Func<bool> condition, int timeoutMs = 5000)
     {
         for (int waited = 0; waited < timeoutMs; waited += 25)
@@ -167,7 +167,7 @@ public sealed class JobTests : IDisposable
     [Fact]
     public void Configure_SavesLoadsAndManagesPresets()
     {
-        string previous = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME") ?? "";
+        string? previous = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _dir);
         try
         {
@@ -193,7 +193,7 @@ public sealed class JobTests : IDisposable
         }
         finally
         {
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", previous == "" ? null : previous);
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", previous);
         }
     }
 
