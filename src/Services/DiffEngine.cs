@@ -47,8 +47,10 @@ public sealed class DiffEngine
 
         try
         {
-            // Read as every reader of the current text reads it, so a byte-order mark is dropped.
-            var content = File.ReadAllText(normalized);
+            // Read as every reader of the current text reads it, so a byte-order mark is dropped;
+            // shared, so a file that another program holds open for writing still gets its baseline.
+            using var reader = new StreamReader(new FileStream(normalized, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete));
+            var content = reader.ReadToEnd();
             _cache[normalized] = Compress(content);
         }
         catch { }

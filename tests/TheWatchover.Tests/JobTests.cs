@@ -114,9 +114,12 @@ public sealed class JobTests : IDisposable
     {
         string path = Path.Combine(_dir, "bom.cs");
         File.WriteAllText(path, "class A { }\n", new UTF8Encoding(true));
+        string utf16 = Path.Combine(_dir, "utf16.cs");
+        File.WriteAllText(utf16, "class B { }\n", Encoding.Unicode);
         await StartAsync();
 
         Assert.Equal("No changes", DiffEngine.Instance.GetChangeSummary(path).ToString());
+        Assert.Equal("No changes", DiffEngine.Instance.GetChangeSummary(utf16).ToString());
     }
 
     [Fact]
