@@ -63,7 +63,7 @@ public sealed class FileViewerPage : IDisposable
         _filePath = filePath;
         _dispatcherQueue = DispatcherQueue.GetForCurrentThread();
         
-        // --- Container 1: navigation + controls (Grid.Column=0 in container 2) ---
+        // --- Navigation buttons (column 0 of the toolbar) ---
         var navPanel = new StackPanel
         {
             Orientation = Orientation.Horizontal,
@@ -94,13 +94,13 @@ public sealed class FileViewerPage : IDisposable
         navPanel.Children.Add(new Border { HorizontalAlignment = HorizontalAlignment.Stretch, Width = 0 });
         
         // Live toggle
-        var liveToggle = new StackPanel
+        var livePanel = new StackPanel
         {
             Orientation = Orientation.Horizontal,
             Spacing = 6,
             HorizontalAlignment = HorizontalAlignment.Right
         };
-        liveToggle.Children.Add(new TextBlock { Text = "Live", VerticalAlignment = VerticalAlignment.Center, FontSize = 12 });
+        livePanel.Children.Add(new TextBlock { Text = "Live", VerticalAlignment = VerticalAlignment.Center, FontSize = 12 });
         _liveToggle = new ToggleSwitch
         {
             IsOn = true,
@@ -108,24 +108,24 @@ public sealed class FileViewerPage : IDisposable
             MinWidth = 0
         };
         ToolTipService.SetToolTip(_liveToggle, "Enable/disable live updates when file changes");
-        liveToggle.Children.Add(_liveToggle);
+        livePanel.Children.Add(_liveToggle);
         
-        // --- Container 2: navPanel + liveToggle (3 columns) ---
-        var container2 = new Grid
+        // --- Toolbar: navPanel + livePanel (3 columns) ---
+        var toolbar = new Grid
         {
             Background = (Brush)Microsoft.UI.Xaml.Application.Current.Resources["SolidBackgroundFillColorBaseBrush"],
             Padding = new Thickness(6)
         };
-        container2.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-        container2.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-        container2.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        toolbar.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        toolbar.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        toolbar.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         
         Grid.SetColumn(navPanel, 0);
-        Grid.SetColumn(liveToggle, 2);
-        container2.Children.Add(navPanel);
-        container2.Children.Add(liveToggle);
+        Grid.SetColumn(livePanel, 2);
+        toolbar.Children.Add(navPanel);
+        toolbar.Children.Add(livePanel);
         
-        // --- Container 3: the line view (below container 2) ---
+        // --- The line view (below the toolbar) ---
         _repeater = new ItemsRepeater();
         _scrollViewer = new ScrollViewer
         {
@@ -137,9 +137,9 @@ public sealed class FileViewerPage : IDisposable
         _rootGrid = new Grid();
         _rootGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         _rootGrid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
-        Grid.SetRow(container2, 0);
+        Grid.SetRow(toolbar, 0);
         Grid.SetRow(_scrollViewer, 1);
-        _rootGrid.Children.Add(container2);
+        _rootGrid.Children.Add(toolbar);
         _rootGrid.Children.Add(_scrollViewer);
         
         LoadFile();
