@@ -75,8 +75,7 @@ public sealed class WatchConfig
             {
                 // Backtracks by letting the last star take one more character, then resumes
                 // matching just after that star.
-                tStarI = ++tStarI;
-                ti = tStarI;
+                ti = ++tStarI;
                 pi = starI + 1;
             }
             else

@@ -102,10 +102,10 @@ public sealed class DiffEngine
         long totalUncompressed = 0, totalCompressed = 0;
         // Reads the cache without the lock, so totals are approximate while other threads change
         // it; pending removals are not counted.
-        foreach (var kvp in _cache.Values)
+        foreach (var entry in _cache.Values)
         {
-            totalUncompressed += kvp.UncompressedSize;
-            totalCompressed += kvp.Data.Length;
+            totalUncompressed += entry.UncompressedSize;
+            totalCompressed += entry.Data.Length;
         }
         return (totalUncompressed, totalCompressed);
     }
@@ -234,24 +234,23 @@ public sealed class DiffEngine
         var result = new List<DiffLine>();
         // Walks back from the end, so lines are collected in reverse and flipped afterwards.
         int i = left.Length, j = right.Length;
-        int lineLeft = left.Length, lineRight = right.Length;
 
         while (i > 0 || j > 0)
         {
             if (i > 0 && j > 0 && left[i - 1] == right[j - 1])
             {
-                result.Add(new DiffLine { Content = left[i - 1], Type = DiffLineType.Unchanged, LeftLine = lineLeft, RightLine = lineRight });
-                i--; j--; lineLeft--; lineRight--;
+                result.Add(new DiffLine { Content = left[i - 1], Type = DiffLineType.Unchanged, LeftLine = i, RightLine = j });
+                i--; j--;
             }
             else if (i > 0 && (j == 0 || lcs[i - 1, j] >= lcs[i, j - 1]))
             {
-                result.Add(new DiffLine { Content = left[i - 1], Type = DiffLineType.Removed, LeftLine = lineLeft, RightLine = 0 });
-                i--; lineLeft--;
+                result.Add(new DiffLine { Content = left[i - 1], Type = DiffLineType.Removed, LeftLine = i, RightLine = 0 });
+                i--;
             }
             else
             {
-                result.Add(new DiffLine { Content = right[j - 1], Type = DiffLineType.Added, LeftLine = 0, RightLine = lineRight });
-                j--; lineRight--;
+                result.Add(new DiffLine { Content = right[j - 1], Type = DiffLineType.Added, LeftLine = 0, RightLine = j });
+                j--;
             }
         }
 

@@ -479,13 +479,12 @@ public sealed class FileViewerPage : IDisposable
             _scrollViewer.ChangeView(null, targetY, null, disableAnimation: true);
             
             // After one layout pass, elements are materialized - do precise scroll
-            var localIndex = lineIndex;
             // Queued to the UI thread so it runs after layout has realized rows near the estimated
             // offset; then the exact position is measured and the scroll corrected. If the row is
             // still unrealized, the estimate stands.
             _dispatcherQueue.TryEnqueue(() =>
             {
-                var el = _repeater.TryGetElement(localIndex);
+                var el = _repeater.TryGetElement(lineIndex);
                 if (el != null)
                 {
                     var pt = el.TransformToVisual(_repeater).TransformPoint(new Windows.Foundation.Point(0, 0));
